@@ -506,7 +506,7 @@ namespace SLGraphScheduler
 				XmlAttribute nameXmlAttr = XmlHelper.GetAttributeByName(xmlRequest, "Name");
 				if (nameXmlAttr == null || FindGraphByName(nameXmlAttr.Value) != null)
 				{
-					XmlHelper.AddErrorDescription(xmlResult, (int)GraphError.GraphExists, "Graph with such name already exists.");
+					XmlHelper.AddErrorDescription(xmlResult, (int)MessageCodes.GraphLoadFailedExist, "Graph with such name already exists.");
 					return false;
 				}
 
@@ -534,7 +534,7 @@ namespace SLGraphScheduler
 
 				if (nameXmlAttr == null || FindGraphByName(nameXmlAttr.Value) != null)
 				{
-					XmlHelper.AddErrorDescription(xmlResult, (int)GraphError.GraphExists, "Graph with such name already exists.");
+					XmlHelper.AddErrorDescription(xmlResult, (int)MessageCodes.GraphLoadFailedExist, "Graph with such name already exists.");
 					return false;
 				}
 

@@ -55,7 +55,7 @@ namespace SLGraphScheduler
             String serverId = "";
             try
             {
-                String wkDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+                String wkDir = AppDomain.CurrentDomain.BaseDirectory;
 
                 // CreateSubKey opens the key, creating it if absent, so the Id can be written on
                 // first start.
@@ -150,7 +150,7 @@ namespace SLGraphScheduler
 
         public void Log(string source, string type, string message)
         {
-            
+            Trace.WriteLine(String.Format("SLGraphScheduler::Log {0} {1}: {2}", source, type, message));
         }
 
         /// <summary>
