@@ -185,7 +185,9 @@ namespace SLGraphScheduler
 			{
 				bool isOpen = false;
 
-				if (IsLocalIpAddress(Address))
+				// Mono's WCF cannot call a net.pipe endpoint, so outside Windows a local address
+				// takes the net.tcp path below too.
+				if (Environment.OSVersion.Platform == PlatformID.Win32NT && IsLocalIpAddress(Address))
 				{
 					string strAddress = "net.pipe://" + Address + "/SLGraphWrapper";
 					EndpointAddress endpointAddress = new EndpointAddress(strAddress);

@@ -20,15 +20,16 @@ namespace SLGraphScheduler
     }
 
     /// <summary>
-    /// Asks the Service Control Manager for up to two more minutes (120000 ms) of start time. The
-    /// WCF host opens on a background thread so OnStart returns without waiting. A failure there is
-    /// only traced and the service keeps running without endpoints.
+    /// On Windows, asks the Service Control Manager for up to two more minutes (120000 ms) of start
+    /// time. The WCF host opens on a background thread so OnStart returns without waiting. A failure
+    /// there is only traced and the service keeps running without endpoints.
     /// </summary>
     protected override void OnStart(string[] args)
     {
       try
       {
-        RequestAdditionalTime(120000);
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+          RequestAdditionalTime(120000);
 
         Trace.WriteLine("SchedulerService::OnStart in");
 
@@ -51,12 +52,18 @@ namespace SLGraphScheduler
                 System.Threading.SynchronizationContext.Current != null ? System.Threading.SynchronizationContext.Current.ToString() : "-1"));
               Trace.WriteLine(string.Format("SchedulerService::OnStart::initThread new ServiceHost({0}, {1})", scheduler, baseUri[0]));
 
-              // Binding names refer to sections in the application's configuration file; if a
-              // section is missing the constructor throws, and the catch below only traces it.
-              NetNamedPipeBinding binding = new NetNamedPipeBinding("Scheduler_NamedPipeBinding");
-              serviceHost.AddServiceEndpoint(typeof(ISLGraphScheduler), binding, "net.pipe://localhost/SLGraphScheduler/");
-              Trace.WriteLine("SchedulerService::OnStart::initThread NetNamedPipe endpoint added");
-              WSHttpBinding wshttpBinding = new WSHttpBinding("Scheduler_HttpBinding");
+              // On Windows, binding names refer to sections in the application's configuration
+              // file; if a section is missing the constructor throws, and the catch below only
+              // traces it. Mono builds no binding from a section and its client cannot call
+              // net.pipe, so elsewhere only the HTTP endpoint is added, built as App.config gives it.
+              bool onWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+              if (onWindows)
+              {
+                NetNamedPipeBinding binding = new NetNamedPipeBinding("Scheduler_NamedPipeBinding");
+                serviceHost.AddServiceEndpoint(typeof(ISLGraphScheduler), binding, "net.pipe://localhost/SLGraphScheduler/");
+                Trace.WriteLine("SchedulerService::OnStart::initThread NetNamedPipe endpoint added");
+              }
+              WSHttpBinding wshttpBinding = onWindows ? new WSHttpBinding("Scheduler_HttpBinding") : new WSHttpBinding(SecurityMode.None);
               serviceHost.AddServiceEndpoint(typeof(ISLGraphScheduler), wshttpBinding, "http://localhost:8732/SLGraphScheduler");
               Trace.WriteLine(string.Format("SchedulerService::OnStart::initThread WSHttp endpoint added"));
 
