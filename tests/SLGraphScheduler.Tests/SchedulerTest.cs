@@ -25,7 +25,7 @@ namespace SLGraphScheduler.Tests
             Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration_b.xml")
         };
 
-        readonly ServiceHost host;
+        ServiceHost host;
         protected SLGraphScheduler Scheduler;
         protected Guid Session;
 
@@ -34,7 +34,6 @@ namespace SLGraphScheduler.Tests
             foreach (string file in ConfigFiles)
                 File.Delete(file);
             Manager = new GraphManager();
-            host = SLGraphWrapperStub.Program.Open(Manager);
             Start();
         }
 
@@ -46,6 +45,10 @@ namespace SLGraphScheduler.Tests
 
         protected void Start()
         {
+            // A new host for each scheduler: Mono's net.tcp listener may reset a new connection
+            // while the last scheduler's connection is still closing.
+            host?.Abort();
+            host = SLGraphWrapperStub.Program.Open(Manager);
             int sessions = Calls("UpdateSessionState").Length;
             Scheduler = new SLGraphScheduler();
             Assert.True(Scheduler.OpenSession(out Session, 60));
