@@ -64,7 +64,7 @@ namespace SLGraphScheduler.Tests
         {
             CreateTask("News");
             string start = Time(DateTime.Now.AddDays(1));
-            string id = ScheduleTask("News", "StartTime='" + start + "'");
+            string id = ScheduleTask("News", "StartTime='" + start + "'", "<TaskTimeDesc DayOfWeek='Sunday'/>");
             XmlElement entry = (XmlElement)Send(Schedule, "<Request Request='ListTasks'/>").SelectSingleNode("Task");
             Assert.Equal(id, entry.GetAttribute("Id"));
             Assert.Equal("News", entry.GetAttribute("Task"));
@@ -74,7 +74,7 @@ namespace SLGraphScheduler.Tests
             entry = (XmlElement)Send(Schedule, "<Request Request='ListTasks'/>").SelectSingleNode("Task");
             Assert.Equal("1", entry.GetAttribute("Daily"));
             Assert.False(entry.HasAttribute("StartTime"));
-            Assert.Equal("Friday", ((XmlElement)entry.SelectSingleNode("TaskTimeDesc")).GetAttribute("DayOfWeek"));
+            Assert.Equal("Friday", ((XmlElement)Assert.Single(entry.SelectNodes("TaskTimeDesc"))).GetAttribute("DayOfWeek"));
 
             Send(Schedule, "<Request Request='RemoveTask'><Task Id='" + id + "'/></Request>");
             Assert.Null(Send(Schedule, "<Request Request='ListTasks'/>").SelectSingleNode("Task"));
