@@ -66,6 +66,14 @@ namespace SLGraphScheduler.Tests
             return doc.DocumentElement;
         }
 
+        /// <summary>
+        /// The values of the attributes that the XPath selects, in document order.
+        /// </summary>
+        protected static string[] Values(XmlNode node, string xpath)
+        {
+            return node.SelectNodes(xpath).Cast<XmlNode>().Select(n => n.Value).ToArray();
+        }
+
         protected static string Graph(string name)
         {
             return "<Graph Server='Local' Graph='" + name + "'/>";

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Xml;
 using SLGraphWrapperStub;
 using Xunit;
@@ -16,7 +15,7 @@ namespace SLGraphScheduler.Tests
             CreateGraphs("Enc");
             Send(Server, "<Request Request='LoadGraph'><Graph Name='Src' Input='cam1'><Output Port='1'/></Graph></Request>");
             XmlElement list = Send(Server, "<Request Request='ListGraphs'/>");
-            Assert.Equal(new[] { "Enc", "Src" }, list.SelectNodes("Graph/@Name").Cast<XmlNode>().Select(n => n.Value));
+            Assert.Equal(new[] { "Enc", "Src" }, Values(list, "Graph/@Name"));
             Assert.Equal("Stopped", ((XmlElement)list.SelectSingleNode("Graph[@Name='Src']")).GetAttribute("State"));
 
             XmlElement config = (XmlElement)Send(Graph("Src"), "<Request Request='GetConfiguration'/>").SelectSingleNode("Graph");
@@ -70,7 +69,7 @@ namespace SLGraphScheduler.Tests
             Send(Graph("Enc"), "<Request Request='SetConfiguration' Name='src'/>", false);
 
             XmlElement log = Send(Graph("Enc"), "<Request Request='GetLog'/>");
-            Assert.Equal(new[] { "2", "17" }, log.SelectNodes("Log/@MessageCode").Cast<XmlNode>().Select(n => n.Value));
+            Assert.Equal(new[] { "2", "17" }, Values(log, "Log/@MessageCode"));
             Assert.Equal("Stopped", GraphState("Enc"));
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Xml;
 using Xunit;
 
@@ -23,7 +22,7 @@ namespace SLGraphScheduler.Tests
 
             Assert.Equal("Stopped", TaskState("News"));
             XmlElement graphs = Send("<Task Task='News'/>", "<Request Request='ListGraphs'/>");
-            Assert.Equal(new[] { "Enc", "Src" }, graphs.SelectNodes("Graph/@Name").Cast<XmlNode>().Select(n => n.Value));
+            Assert.Equal(new[] { "Enc", "Src" }, Values(graphs, "Graph/@Name"));
             Assert.Equal("Src", graphs.SelectSingleNode("Graph[@Name='Enc']/Dependecy/@Graph").Value);
             Assert.Equal("cam1", ((XmlElement)Send(Graph("Src"), "<Request Request='GetConfiguration'/>").SelectSingleNode("Graph")).GetAttribute("Input"));
             XmlElement entry = (XmlElement)Send("<Schedule/>", "<Request Request='ListTasks'/>").SelectSingleNode("Task");

@@ -16,12 +16,12 @@ namespace SLGraphScheduler.Tests
             CreateTask("News", "Enc", "Src", "Mux");
             Send(News, "<Request Request='SetGraphDependencies' Graph='Enc' Server='Local'><Dependecy Graph='Src' Server='Local'/><Dependecy Graph='Mux' Server='Local'/></Request>");
             XmlElement list = Send(News, "<Request Request='ListGraphs'/>");
-            Assert.Equal(new[] { "Src", "Mux" }, list.SelectNodes("Graph[@Name='Enc']/Dependecy/@Graph").Cast<XmlNode>().Select(n => n.Value));
+            Assert.Equal(new[] { "Src", "Mux" }, Values(list, "Graph[@Name='Enc']/Dependecy/@Graph"));
 
             Send(News, "<Request Request='RemoveGraph' Name='Src' Server='Local'/>");
             list = Send(News, "<Request Request='ListGraphs'/>");
-            Assert.Equal(new[] { "Enc", "Mux" }, list.SelectNodes("Graph/@Name").Cast<XmlNode>().Select(n => n.Value));
-            Assert.Equal(new[] { "Mux" }, list.SelectNodes("Graph[@Name='Enc']/Dependecy/@Graph").Cast<XmlNode>().Select(n => n.Value));
+            Assert.Equal(new[] { "Enc", "Mux" }, Values(list, "Graph/@Name"));
+            Assert.Equal(new[] { "Mux" }, Values(list, "Graph[@Name='Enc']/Dependecy/@Graph"));
 
             Send(News, "<Request Request='SetConfiguration' Name='Sport'/>");
             Assert.Equal("Stopped", TaskState("Sport"));
@@ -50,7 +50,7 @@ namespace SLGraphScheduler.Tests
             Send(News, "<Request Request='RemoveGraph' Name='Src' Server='Local'/>", false);
             Send(News, "<Request Request='SetGraphDependencies' Graph='Enc' Server='Local'><Dependecy Graph='Src' Server='Local'/></Request>", false);
             XmlElement list = Send(News, "<Request Request='ListGraphs'/>");
-            Assert.Equal(new[] { "Enc", "Src" }, list.SelectNodes("Graph/@Name").Cast<XmlNode>().Select(n => n.Value));
+            Assert.Equal(new[] { "Enc", "Src" }, Values(list, "Graph/@Name"));
             Assert.Null(list.SelectSingleNode("Graph/Dependecy"));
         }
     }
