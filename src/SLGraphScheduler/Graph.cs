@@ -246,6 +246,9 @@ namespace SLGraphScheduler
 
         private bool SetConfiguration(XmlNode xmlRequest)
         {
+            // ModificationLock is taken before StateLock, as in EndConfiguration and the server's
+            // checking thread, so the two cannot wait on each other.
+            lock (Scheduler.ModificationLock)
             lock (StateLock)
             {
                 if (State != GraphState.Stopped)
@@ -260,16 +263,22 @@ namespace SLGraphScheduler
                 XmlAttribute xmlConfiguration = XmlHelper.GetAttributeByName(xmlRequest, "Configuration");
                 if (xmlConfiguration != null)
                 {
-                    // ModificationLock is taken while StateLock is already held, here and via
-                    // EndConfiguration; taking them in the opposite order elsewhere could
-                    // deadlock.
                     lock (Scheduler.ModificationLock)
                     {
                         XmlDocument xmlConfig = new XmlDocument();
-                        xmlConfig.LoadXml(Configuration);
+                        xmlConfig.LoadXml(xmlConfiguration.Value);
                         XmlNode xmlGraph = XmlHelper.GetFirtsElementByName(xmlConfig.ChildNodes, "Graph");
+                        string name = XmlHelper.GetAttributeByName(xmlGraph, "Name").Value;
 
-                        Name = XmlHelper.GetAttributeByName(xmlGraph, "Name").Value;
+                        // As with Name, no other graph on the server may already use the new name.
+                        if (string.Compare(name, Name, true) != 0 && Server.FindGraphByName(name) != null)
+                        {
+                            _log.Add(MessageCodes.InvalidRequest, "Graph with such name already exists.");
+                            _log.Add(MessageCodes.GraphRenamingFailed, null);
+                            return false;
+                        }
+
+                        Name = name;
                         Configuration = xmlConfiguration.Value;
                         Scheduler.SetModified();
                     }
@@ -420,6 +429,7 @@ namespace SLGraphScheduler
 
         public bool EndConfiguration(bool saveConfiguration, XmlNode xmlResult)
         {
+            lock (Scheduler.ModificationLock)
             lock (StateLock)
             {
                 if (State != GraphState.Configuration)
@@ -613,18 +623,15 @@ namespace SLGraphScheduler
                     _log.Add(MessageCodes.GraphStartingFailed, null);
                     return false;
                 }
-            }
 
-            // StateLock is not held during the server round trip, so the state checked above may
-            // change before the second lock sets Running.
-            if (!LoadGraphOnServer("Running", null))
-            {
-                _log.Add(MessageCodes.GraphStartingFailed, null);
-                return false;
-            }
+                // StateLock is held during the server round trip, so no other start or
+                // configuration can create a second server graph meanwhile.
+                if (!LoadGraphOnServer("Running", null))
+                {
+                    _log.Add(MessageCodes.GraphStartingFailed, null);
+                    return false;
+                }
 
-            lock (StateLock)
-            {
                 State = GraphState.Running;
                 // Example: ProcessId 255 logs "PID = 0xFF(255)".
                 _log.Add(MessageCodes.GraphStarted, "PID = 0x" + ProcessId.ToString("X", CultureInfo.InvariantCulture) + "(" + ProcessId + ")");

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Xml;
 using SLGraphWrapperStub;
 using Xunit;
@@ -60,6 +61,11 @@ namespace SLGraphScheduler.Tests
             Assert.Equal("Encoder", config.GetAttribute("Name"));
             XmlElement saved = (XmlElement)Send(Graph("Encoder"), "<Request Request='Save'/>").SelectSingleNode("Graph");
             Assert.Equal("Encoder", saved.GetAttribute("Name"));
+
+            // A whole configuration brings its graph's name with it.
+            Send(Graph("Encoder"), "<Request Request='SetConfiguration' Configuration='&lt;Graph Name=\"Mux\" Bitrate=\"4000\"/&gt;'/>");
+            config = (XmlElement)Send(Graph("Mux"), "<Request Request='GetConfiguration'/>").SelectSingleNode("Graph");
+            Assert.Equal("4000", config.GetAttribute("Bitrate"));
         }
 
         [Fact]
@@ -67,9 +73,10 @@ namespace SLGraphScheduler.Tests
         {
             CreateGraphs("Enc", "Src");
             Send(Graph("Enc"), "<Request Request='SetConfiguration' Name='src'/>", false);
+            Send(Graph("Enc"), "<Request Request='SetConfiguration' Configuration='&lt;Graph Name=\"SRC\"/&gt;'/>", false);
 
             XmlElement log = Send(Graph("Enc"), "<Request Request='GetLog'/>");
-            Assert.Equal(new[] { "2", "17" }, Values(log, "Log/@MessageCode"));
+            Assert.Equal(new[] { "2", "17", "2", "17" }, Values(log, "Log/@MessageCode"));
             Assert.Equal("Stopped", GraphState("Enc"));
         }
 
@@ -137,6 +144,29 @@ namespace SLGraphScheduler.Tests
             Assert.Equal("7", forward.GetAttribute("MessageCode"));
             Assert.Empty(Calls("CreateGraph"));
             Assert.Empty(Calls("ListLinks"));
+        }
+
+        [Fact]
+        public void ConfigurationWaitsForAStartUnderWayAndIsRefused()
+        {
+            CreateGraphs("Enc");
+            CreateTask("News", "Enc");
+            bool begun = true;
+            Thread client;
+            // Holding the stand-in's list holds its answers, so the schedule's start of Enc waits.
+            lock (Manager.Calls)
+            {
+                ScheduleTask("News");
+                Thread.Sleep(1000);
+                client = new Thread(() => begun = Scheduler.ProcessRequest(Session, Graph("Enc"), "<Request Request='BeginConfiguration' CreationPurpose='Configuration'/>", out _));
+                client.Start();
+                Thread.Sleep(1000);
+            }
+            client.Join();
+
+            Assert.False(begun);
+            Assert.Equal("Running", GraphState("Enc"));
+            Assert.Single(StandInGraphs());
         }
     }
 }
