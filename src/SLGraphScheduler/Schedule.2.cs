@@ -240,9 +240,9 @@ namespace SLGraphScheduler
         TimeSpan taskTimeFirst = task.StartTime.TimeOfDay;
         TimeSpan taskTimeSecond = task.StopTime.TimeOfDay;
 
-        // Full dates, not times of day, decide between a same-day window and one that wraps past
+        // Times of day, not full dates, decide between a same-day window and one that wraps past
         // midnight.
-        if (task.StartTime < task.StopTime)
+        if (taskTimeFirst < taskTimeSecond)
         {
           if (currTime.TimeOfDay >= taskTimeFirst && currTime.TimeOfDay < taskTimeSecond)
           {
@@ -288,7 +288,7 @@ namespace SLGraphScheduler
         if (desc.DayOfWeek == currTime.DayOfWeek)
         {
           // Same day
-          if (desc.StartTime < desc.StopTime)
+          if (taskTimeFirst < taskTimeSecond)
           {
             if (currTime.TimeOfDay >= taskTimeFirst && currTime.TimeOfDay < taskTimeSecond)
             {
@@ -313,7 +313,7 @@ namespace SLGraphScheduler
         // Tail of an overnight window that began the previous day; applies only when stop is
         // earlier than start.
         if ((GetNextDay(desc.DayOfWeek) == currTime.DayOfWeek) &&
-            desc.StopTime < desc.StartTime &&
+            taskTimeSecond < taskTimeFirst &&
             currTime.TimeOfDay < taskTimeSecond)
         {
           // Spans midnight
@@ -1078,6 +1078,9 @@ namespace SLGraphScheduler
     internal bool Start()
     {
       Stop();
+      // The old loop ends before the flag is set again, so only one loop polls.
+      if (_scheduleThread != null)
+        _scheduleThread.Join();
 
       _bRunning = true;
       _scheduleThread = new Thread(WorkFunc);

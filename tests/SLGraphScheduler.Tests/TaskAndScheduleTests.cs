@@ -118,13 +118,20 @@ namespace SLGraphScheduler.Tests
             CreateTask("Passed");
             CreateTask("Daily");
             CreateTask("Weekday");
+            CreateTask("Overnight");
+            CreateTask("OvernightWeekday");
             DateTime now = DateTime.Now;
             ScheduleTask("Passed", "StartTime='" + Time(now.AddHours(-2)) + "' StopTime='" + Time(now.AddHours(-1)) + "'");
             // Daily from a minute ago until two minutes ago: wraps midnight and leaves out only that minute.
             ScheduleTask("Daily", "Daily='1' StartTime='" + Time(now.AddMinutes(-1)) + "' StopTime='" + Time(now.AddMinutes(-2)) + "'");
             ScheduleTask("Weekday", "", "<TaskTimeDesc DayOfWeek='" + now.DayOfWeek + "' StartTime='" + Time(now.Date) + "' StopTime='" + Time(now.Date.AddDays(1).AddTicks(-1)) + "'/>");
+            // The same windows with the stop dated the next day still wrap midnight.
+            string overnight = "StartTime='" + Time(now.AddMinutes(-1)) + "' StopTime='" + Time(now.AddDays(1).AddMinutes(-2)) + "'";
+            ScheduleTask("Overnight", "Daily='1' " + overnight);
+            ScheduleTask("OvernightWeekday", "", "<TaskTimeDesc DayOfWeek='" + now.AddMinutes(-1).DayOfWeek + "' " + overnight + "/>");
 
-            WaitFor(() => TaskState("Daily") == "Running" && TaskState("Weekday") == "Running");
+            WaitFor(() => TaskState("Daily") == "Running" && TaskState("Weekday") == "Running"
+                && TaskState("Overnight") == "Running" && TaskState("OvernightWeekday") == "Running");
             Assert.Equal("Stopped", TaskState("Passed"));
         }
 
