@@ -73,6 +73,7 @@ namespace SLGraphScheduler
                     serverId = guid.ToString();
                     key.SetValue("Id", serverId);
                 }
+                key.Close();
 
                 try
                 {
@@ -687,7 +688,9 @@ namespace SLGraphScheduler
                         if (attrTask == null)
                             return false;
 
-                        Task task = GetTaskByName(attrTask.Value);
+                        Task task;
+                        lock (ModificationLock)
+                            task = GetTaskByName(attrTask.Value);
                         if (task == null)
                             return false;
                         return task.ProcessRequest(xmle, request, out result);

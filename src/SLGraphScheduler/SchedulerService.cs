@@ -94,7 +94,8 @@ namespace SLGraphScheduler
     {
       try
       {
-        serviceHost.Close();
+        // The host is null when its setup failed or has not yet created it.
+        if (serviceHost != null) serviceHost.Close();
         serviceHost = null;
 
         if (scheduler != null) scheduler.Stop();

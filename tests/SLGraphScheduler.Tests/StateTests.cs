@@ -31,6 +31,22 @@ namespace SLGraphScheduler.Tests
             Assert.Equal("Sunday", ((XmlElement)entry.SelectSingleNode("TaskTimeDesc")).GetAttribute("DayOfWeek"));
         }
 
+        class Service : SchedulerService
+        {
+            public void StartAndStop()
+            {
+                OnStart(null);
+                OnStop();
+            }
+        }
+
+        [Fact]
+        public void ServiceStoppedBeforeItsHostIsUpSavesTheState()
+        {
+            new Service().StartAndStop();
+            Assert.True(File.Exists(ConfigFiles[0]));
+        }
+
         [Fact]
         public void NewerFileIsLoadedAndOlderOverwritten()
         {
