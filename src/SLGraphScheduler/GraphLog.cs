@@ -59,8 +59,8 @@ namespace SLGraphScheduler
 
         internal void Save(XmlNode xmlResult)
         {
-            // Reads the list without taking the lock, so an Add on another thread during the loop
-            // can fail the enumeration.
+            // The lock keeps an Add or Clear on another thread from changing the list mid-loop.
+            lock (_log)
             foreach (LogString entry in _log)
             {
                 XmlNode x = xmlResult.AppendChild(xmlResult.OwnerDocument.CreateElement("Log"));
@@ -77,6 +77,7 @@ namespace SLGraphScheduler
         /// </summary>
         internal void Save(XmlNode xmlResult, DateTime time)
         {
+            lock (_log)
             foreach (LogString entry in _log)
             {
                 XmlNode x = xmlResult.AppendChild(xmlResult.OwnerDocument.CreateElement("Log"));
@@ -93,10 +94,13 @@ namespace SLGraphScheduler
         /// </summary>
         internal bool GetLastLogTime(XmlNode xmlResult)
         {
-            if (_log.Count > 0)
-                XmlHelper.AppendAttribute(xmlResult, "Time", _log[_log.Count - 1].Time.ToBinary().ToString(CultureInfo.InvariantCulture));
-            else
-                XmlHelper.AppendAttribute(xmlResult, "Time", _startTime.ToBinary().ToString(CultureInfo.InvariantCulture));
+            lock (_log)
+            {
+                if (_log.Count > 0)
+                    XmlHelper.AppendAttribute(xmlResult, "Time", _log[_log.Count - 1].Time.ToBinary().ToString(CultureInfo.InvariantCulture));
+                else
+                    XmlHelper.AppendAttribute(xmlResult, "Time", _startTime.ToBinary().ToString(CultureInfo.InvariantCulture));
+            }
             return true;
         }
 

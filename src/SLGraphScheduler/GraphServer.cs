@@ -244,6 +244,8 @@ namespace SLGraphScheduler
 
 					if (SendRequest(out result, GraphMgrString, "<Request Request='ListGraphs'/>") && !string.IsNullOrWhiteSpace(result))
 					{
+						// The graph list is read and changed under the lock, as client requests do.
+						lock (Scheduler.ModificationLock)
 						try
 						{
 							XmlDocument xmlGraphDoc = new XmlDocument();
@@ -323,6 +325,8 @@ namespace SLGraphScheduler
 			}
 			catch
 			{
+				// A faulted channel cannot close; aborting it releases its resources.
+				graphWrapper.Abort();
 			}
 		}
 
@@ -347,18 +351,21 @@ namespace SLGraphScheduler
 		public bool SendRequest(out string result, string obj, string request)
 		{
 			result = "";
+			// One read, so the checking thread replacing the client cannot change it mid-call.
+			SLGraphWrapperClient graphWrapper = GraphWrapper;
 
 			try
 			{
-				if (GraphWrapper != null)
-					return GraphWrapper.ProcessRequest(out result, SessionId, obj, request);
+				if (graphWrapper != null)
+					return graphWrapper.ProcessRequest(out result, SessionId, obj, request);
 			}
 			catch
 			{
 			}
 
-			SLGraphWrapperClient graphWrapper = GraphWrapper;
-			GraphWrapper = null;
+			// A session opened meanwhile by the checking thread is kept.
+			if (GraphWrapper == graphWrapper)
+				GraphWrapper = null;
 			CloseSession(graphWrapper);
 
 			return false;

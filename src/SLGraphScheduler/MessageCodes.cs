@@ -136,6 +136,9 @@ namespace SLGraphScheduler
                 case GraphLoadFailedExist:
                     return "GraphLoadFailedExist";
 
+                case ListProgramFailed:
+                    return "ListProgramFailed";
+
                 default:
                     return "Undefined Error";
             }
