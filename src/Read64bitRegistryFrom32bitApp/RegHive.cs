@@ -8,8 +8,8 @@ namespace Read64bitRegistryFrom32bitApp
 		/// <summary>
 		/// Predefined Win32 root key handles, passed to native registry functions.
 		/// </summary>
-		public static UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(unchecked((uint)(0x80000002)));
-		public static UIntPtr HKEY_CURRENT_USER = new UIntPtr(unchecked((uint)(0x80000001)));
+		public static UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002);
+		public static UIntPtr HKEY_CURRENT_USER = new UIntPtr(0x80000001);
 
 	}
 }

@@ -511,8 +511,8 @@ namespace SLGraphScheduler
                 try
                 {
                     xmlRequest.LoadXml(result);
-                    XmlNode xmlRoot1 = XmlHelper.GetFirtsElementByName(xmlRequest.ChildNodes, "Result");
-                    if (xmlRoot1 == null)
+                    XmlNode xmlAnswRoot = XmlHelper.GetFirtsElementByName(xmlRequest.ChildNodes, "Result");
+                    if (xmlAnswRoot == null)
                     {
                         if (xmlResult != null)
                         {
@@ -522,7 +522,7 @@ namespace SLGraphScheduler
                         _log.Add(MessageCodes.ConfigurationSaveFailed, null);
                         return false;
                     }
-                    XmlNode ansGraph = XmlHelper.GetFirtsElementByName(xmlRoot1.ChildNodes, "Graph");
+                    XmlNode ansGraph = XmlHelper.GetFirtsElementByName(xmlAnswRoot.ChildNodes, "Graph");
                     if (ansGraph == null)
                     {
                         if (xmlResult != null)
@@ -683,8 +683,8 @@ namespace SLGraphScheduler
                     return false;
                 }
 
-                XmlAttribute guid = XmlHelper.GetAttributeByName(xmlAnswRoot, "Id");
-                if (guid == null)
+                XmlAttribute xmlAttribute = XmlHelper.GetAttributeByName(xmlAnswRoot, "Id");
+                if (xmlAttribute == null)
                 {
                     XmlHelper.AddErrorDescription(xmlResult, MessageCodes.InvalidResult, "Id tag was not found.");
                     _log.Add(MessageCodes.InvalidResult, "Id tag was not found.");
@@ -692,10 +692,10 @@ namespace SLGraphScheduler
                 }
                 // GraphId is updated before ProcessId is checked, so a later failure still leaves
                 // the new id. A malformed Guid throws into the catch and returns false.
-                GraphId = new Guid(guid.Value);
+                GraphId = new Guid(xmlAttribute.Value);
 
-                guid = XmlHelper.GetAttributeByName(xmlAnswRoot, "ProcessId");
-                if (guid == null)
+                xmlAttribute = XmlHelper.GetAttributeByName(xmlAnswRoot, "ProcessId");
+                if (xmlAttribute == null)
                 {
                     XmlHelper.AddErrorDescription(xmlResult, MessageCodes.InvalidResult, "ProcessId tag was not found.");
                     _log.Add(MessageCodes.InvalidResult, "ProcessId tag was not found.");
@@ -703,7 +703,7 @@ namespace SLGraphScheduler
                 }
 
                 int pid = 0;
-                if (int.TryParse(guid.Value, out pid))
+                if (int.TryParse(xmlAttribute.Value, out pid))
                 {
                     // A non-numeric ProcessId keeps the previous value; a negative one wraps, e.g.
                     // -1 becomes 4294967295.
@@ -755,8 +755,6 @@ namespace SLGraphScheduler
                 {
                     if (node.NodeType == XmlNodeType.Element && string.Compare(node.Name, "Graph", true) == 0)
                     {
-                        XmlDocument xmlObj = new XmlDocument();
-                        XmlNode xmlRoot = xmlObj.AppendChild(xmlObj.CreateElement("Graph"));
                         XmlHelper.CopyNode(graphNode, node);
                         return true;
                     }

@@ -34,7 +34,7 @@ namespace SLGraphScheduler
 			Scheduler = scheduler;
 
             XmlDocument xmlMgrDoc = new XmlDocument();
-            XmlNode xmlRoot = xmlMgrDoc.AppendChild(xmlMgrDoc.CreateElement("GraphManager"));
+            xmlMgrDoc.AppendChild(xmlMgrDoc.CreateElement("GraphManager"));
             GraphMgrString = XmlHelper.WriteToString(xmlMgrDoc);
 
             CheckingThread = new System.Threading.Thread(CheckingThreadFunc);
@@ -94,13 +94,13 @@ namespace SLGraphScheduler
 		{
 			SLGraphWrapperClient graphWrapper;
 			bool wait = true;
-			int WaitingTime = 10000;
+			int waitingTime = 10000;
 			do
 			{
 				if (wait || GraphWrapper == null)
 				{
 					wait = !OpenSession();
-					WaitingTime = 30 * 1000;
+					waitingTime = 30 * 1000;
 
 				}
 
@@ -136,7 +136,7 @@ namespace SLGraphScheduler
 					}
 				}
 			}
-			while (!StopCheckEvent.WaitOne(WaitingTime, false));
+			while (!StopCheckEvent.WaitOne(waitingTime, false));
 
 
 			graphWrapper = GraphWrapper;
@@ -515,7 +515,7 @@ namespace SLGraphScheduler
 				XmlAttribute nameXmlAttr = XmlHelper.GetAttributeByName(xmlRequest, "Name");
 				if (nameXmlAttr == null || FindGraphByName(nameXmlAttr.Value) != null)
 				{
-					XmlHelper.AddErrorDescription(xmlResult, (int)MessageCodes.GraphLoadFailedExist, "Graph with such name already exists.");
+					XmlHelper.AddErrorDescription(xmlResult, MessageCodes.GraphLoadFailedExist, "Graph with such name already exists.");
 					return false;
 				}
 
@@ -543,7 +543,7 @@ namespace SLGraphScheduler
 
 				if (nameXmlAttr == null || FindGraphByName(nameXmlAttr.Value) != null)
 				{
-					XmlHelper.AddErrorDescription(xmlResult, (int)MessageCodes.GraphLoadFailedExist, "Graph with such name already exists.");
+					XmlHelper.AddErrorDescription(xmlResult, MessageCodes.GraphLoadFailedExist, "Graph with such name already exists.");
 					return false;
 				}
 

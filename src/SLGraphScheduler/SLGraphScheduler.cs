@@ -531,7 +531,7 @@ namespace SLGraphScheduler
 
                 WaitServers();
                 Trace.WriteLine(
-                            String.Format("SLGraphScheduler::CheckingLoop()"));
+                            "SLGraphScheduler::CheckingLoop()");
                 while (BCheck)
                 {
                     expiredSessions.Clear();
@@ -720,7 +720,7 @@ namespace SLGraphScheduler
                             {
                                 // The error is written to xOutNode but result is not filled, so
                                 // the caller gets an empty result string.
-                                XmlHelper.AddErrorDescription(xOutNode, 2, "Request type is invalid.");
+                                XmlHelper.AddErrorDescription(xOutNode, MessageCodes.InvalidRequest, "Request type is invalid.");
                                 return false;
                             }
                             Boolean bRes = false;

@@ -65,7 +65,7 @@ namespace SLGraphScheduler
               }
               WSHttpBinding wshttpBinding = onWindows ? new WSHttpBinding("Scheduler_HttpBinding") : new WSHttpBinding(SecurityMode.None);
               serviceHost.AddServiceEndpoint(typeof(ISLGraphScheduler), wshttpBinding, "http://localhost:8732/SLGraphScheduler");
-              Trace.WriteLine(string.Format("SchedulerService::OnStart::initThread WSHttp endpoint added"));
+              Trace.WriteLine("SchedulerService::OnStart::initThread WSHttp endpoint added");
 
               serviceHost.Open();
               Trace.WriteLine("SchedulerService::OnStart::initThread serviceHost opened");

@@ -266,7 +266,7 @@ namespace SLGraphScheduler
                     process_ok = ListGraphs(xmlRequestNode, xmlResult);
                 }
 
-                using (StringWriter sw = (new StringWriter(CultureInfo.InvariantCulture)))
+                using (StringWriter sw = new StringWriter(CultureInfo.InvariantCulture))
                 {
                     xmlResultDoc.Save(sw);
                     result = sw.ToString();
@@ -349,14 +349,14 @@ namespace SLGraphScheduler
                 //--
 
                 XmlAttribute nameAttribute = XmlHelper.GetAttributeByName(xmlRequest, XmlTags.Name);
-                XmlAttribute graphAttribute = XmlHelper.GetAttributeByName(xmlRequest, XmlTags.Server);
+                XmlAttribute serverAttribute = XmlHelper.GetAttributeByName(xmlRequest, XmlTags.Server);
 
-                if (nameAttribute == null || graphAttribute == null)
+                if (nameAttribute == null || serverAttribute == null)
                     return false;
 
                 //--
 
-                Graph graph = FindGraphByName(nameAttribute.Value, graphAttribute.Value);
+                Graph graph = FindGraphByName(nameAttribute.Value, serverAttribute.Value);
                 if (graph == null)
                     return false;
 
